@@ -1,0 +1,82 @@
+using BTD200FirmwareUpdate;
+using System;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace BTD200FirmwareUpdate.Tests
+{
+    public class FrameTests
+    {
+        /// <summary>
+        /// A frame laid out as SerialFrame.SendMessage lays it out, from the sensor (address byte 0x20).
+        /// </summary>
+        private static byte[] Frame(int CommandId, byte MessageNumber, params byte[] Payload)
+        {
+            byte[] Frame = new byte[Payload.Length + 10];
+            Frame[0] = 0xFF; Frame[1] = 0xFF; Frame[2] = (byte)Frame.Length; Frame[3] = (byte)(Frame.Length >> 8);
+            Frame[4] = 0x20; Frame[5] = (byte)CommandId; Frame[6] = (byte)(CommandId >> 8); Frame[7] = MessageNumber;
+            Payload.CopyTo(Frame, 8);
+            ushort Crc = new BratevelCRC().MakeFcs(ref Frame, (uint)(Frame.Length - 2));
+            Frame[Frame.Length - 2] = (byte)Crc; Frame[Frame.Length - 1] = (byte)(Crc >> 8);
+            return Frame;
+        }
+
+        /// <summary>
+        /// Feeds the buffers to one BTDPacket as SerialFrame.GotData does, returning what each frame gave.
+        /// </summary>
+        private static byte[][] Receive(BTDPacket Packet, params byte[][] Buffers)
+        {
+            var Frames = new System.Collections.Generic.List<byte[]>();
+            foreach (byte[] Buffer in Buffers)
+            {
+                byte[] DispBytes = Buffer;
+                int RxFrameIn = 0;
+                while (Packet.NewFrame(ref DispBytes, ref RxFrameIn, out byte[] RxBytes, DateTime.UtcNow, out long RxQueuingTime))
+                {
+                    Frames.Add(RxBytes);
+                }
+                Assert.Equal(Buffer.Length, RxFrameIn);
+            }
+            return Frames.ToArray();
+        }
+
+        [Fact]
+        public void CrcMatchesTheCheckValue()
+        {
+            byte[] Data = Encoding.ASCII.GetBytes("123456789");
+            Assert.Equal(0x31C3, new BratevelCRC().MakeFcs(ref Data, (uint)Data.Length));
+        }
+
+        [Fact]
+        public void WholeFrameComesOutAsSent()
+        {
+            byte[] Sent = Frame(0x0A00, 0x41, 2, 0, 0, 0);
+            Assert.Equal(new[] { Sent }, Receive(new BTDPacket(null), Sent));
+        }
+
+        [Fact]
+        public void FrameSplitOverTwoReadsIsJoined()
+        {
+            byte[] Sent = Frame(0x0200, 0x40, new byte[12]);
+            Assert.Equal(new[] { Sent }, Receive(new BTDPacket(null), Sent.Take(5).ToArray(), Sent.Skip(5).ToArray()));
+        }
+
+        [Fact]
+        public void StrayBytesBeforeThePreambleAreSkipped()
+        {
+            byte[] Sent = Frame(0x2100, 0x00);
+            Assert.Equal(new[] { Sent }, Receive(new BTDPacket(null), new byte[] { 0x01, 0x07, 0x00, 0x04 }.Concat(Sent).ToArray()));
+        }
+
+        [Fact]
+        public void BadFramesAreDroppedAndTheNextGoodOneFound()
+        {
+            byte[] Bad = Frame(0x0700, 0x42);
+            Bad[8] ^= 0xFF;
+            byte[] Short = { 0xFF, 0xFF, 0x05, 0x00 };
+            byte[] Good = Frame(0x0700, 0x43);
+            Assert.Equal(new[] { null, null, Good }, Receive(new BTDPacket(null), Bad.Concat(Short).Concat(Good).ToArray()));
+        }
+    }
+}
