@@ -42,6 +42,7 @@ int[] tempBaudArray = { 57600 }; foreach (int Baud in tempBaudArray) {cmbBaudRat
 lblVersionNum.Text = "V" + VerToLoad.major.ToString("D2") + "."; lblVersionNum.Text += VerToLoad.minor.ToString("D2") + "."; lblVersionNum.Text += VerToLoad.alpha.ToString("D2") + "."; lblVersionNum.Text += (VerToLoad.beta.ToString("D2"));
 if (StartupDialog() == false) { this.Close(); } listBoxResponses.Items.Clear();
 DebugFolder = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+CurDebugLogFile = new BRATEVEL.BTD200_Common.DebugLogFile(); if (!CurDebugLogFile.Open(DebugFolder, "Debug", DateTime.UtcNow, out string sLogErr)) { PrintStatusConsole(sLogErr); }
 CommentryLogOutput = new MainAppLogOutput(this, CurDebugLogFile); SerialFrame.Init(serialPort1, messageQ, rxCorruption, txCorruption, 0, CurDebugLogFile); SerialFrame.CommentryLogOutput = new SerialFrameLogOutput(this, CurDebugLogFile); SerialFrame.DataLogOutput = new SerialFrameCaptureOutput(this, CurDebugLogFile); SerialFrame.BinaryLogFile = CurRawLogFile;
 SerProtocol.NoProtocolConnection = false; SerProtocol.Init(64, 0, 0x0001, 0x0000, 0x0001, 0x0000, 0x34, 0x2200, 0x2100, 0x33, ProcessCommand); SerProtocol.TxCmdMaxRetriesReached += TxCmdDisconnectedHandler; SerProtocol.CommentryLogOutput = new SerProtocolLogOutput(this, CurDebugLogFile);
 timer1.Interval = 10; timer1.Start(); }
@@ -84,6 +85,7 @@ private bool ConnectToSensor(string sPort, int nBaud, bool NoProtocol) { bool re
 timer1.Stop(); if (serialPort1.IsOpen == true) { serialPort1.Close(); } messageQ.Clear();
 // The baud rate comes from the combo box, falling back to 57600 when it does not parse.
 try { serialPort1.PortName = sPort; sThisPortName = sPort; if (Int32.TryParse(cmbBaudRate.Text, out int tempint)) { BaudRate = tempint; serialPort1.BaudRate = tempint; } else { BaudRate = 57600; serialPort1.BaudRate = 57600; } serialPort1.Parity = System.IO.Ports.Parity.None; serialPort1.StopBits = System.IO.Ports.StopBits.One; serialPort1.DataBits = 8; serialPort1.ReadTimeout = 500; serialPort1.WriteTimeout = 500; serialPort1.Open(); appState = appStates.CONNECTING; buttonPrimaryConnect.Text = "Close"; buttonPrimaryConnect.Enabled = true; PrimaryPortComboBox.Enabled = false; PortClosing = false; res = true;
+if (CurRawLogFile != null) { CurRawLogFile.Close(); } CurRawLogFile = new BinaryLogFile(); if (!CurRawLogFile.Open(DebugFolder, DateTime.UtcNow, out string sRawErr)) { PrintStatusConsole(sRawErr); } SerialFrame.BinaryLogFile = CurRawLogFile;
 timer1.Start();
 SerProtocol.NoProtocolConnection = NoProtocol; SerProtocol.TxCmdDisconnect(); return (res); } catch (System.IO.IOException ex) { if (checkBoxVerbose.Checked == true) { PrintStatusConsole(sPort + ": IO Exception " + ex.Message); } return (false); } catch (UnauthorizedAccessException ex) { lock (PortLock) { PortClosing = true; serialPort1.Close(); res = false; } if (checkBoxVerbose.Checked == true) { PrintStatusConsole(sPort + ": Unauthorised Exception " + ex.Message); } return (res); }
 } private void buttonRefreshPorts1_Click(object sender, EventArgs e) { RefreshComPorts(); }

@@ -11,6 +11,7 @@ namespace BTD200FirmwareUpdate
         /// buffers.
         /// </summary>
         private int RxDataLen;                      // Number of bytes collected for the frame being built
+        private Boolean Escaped = false;            // An escape byte 0x10 ended the last buffer: the next byte is data
         private Byte[] RxData = new byte[MaxPacketLen];
 
         private BratevelCRC CRCGen = new BratevelCRC();   // CRC Generator instance
@@ -25,9 +26,6 @@ namespace BTD200FirmwareUpdate
         // Build up an inbound (Rx) frame. The frames will have CRC16 appended at the end
         public void BuildRxFrame(ref Byte[] DispBytes, ref int Offset, out Byte[] FrameBytes, ref Boolean RxFrameValid)
         {
-            // Escaped is local, so an escape byte that ends one buffer does not carry into the
-            // next call.
-            Boolean Escaped = false;
             UInt32 Crc;
             int DataLen = DispBytes.Length;
             int Loop = 0;

@@ -78,5 +78,31 @@ namespace BTD200FirmwareUpdate.Tests
             byte[] Good = Frame(0x0700, 0x43);
             Assert.Equal(new[] { null, null, Good }, Receive(new BTDPacket(null), Bad.Concat(Short).Concat(Good).ToArray()));
         }
+
+        [Fact]
+        public void BootloaderReplySplitAfterAnEscapeIsTheSameFrame()
+        {
+            // A verify reply whose sum, 0x00000110, puts 0x10 and 0x01 in the body, both escaped.
+            byte[] Body = { 0x04, 0x00, 0x10, 0x01, 0x00, 0x00 };
+            ushort Crc = new BratevelCRC().MakeFcs(ref Body, (uint)Body.Length);
+            byte[] Sent = new byte[] { 0x01 }.Concat(Body.Concat(new[] { (byte)Crc, (byte)(Crc >> 8) })
+                .SelectMany(b => (b == 0x01) || (b == 0x04) || (b == 0x10) ? new byte[] { 0x10, b } : new[] { b })).Concat(new byte[] { 0x04 }).ToArray();
+            int Split = 7;   // 01, 10 04, 00, 10 10, 10 | 01: right after the escape of 0x01
+
+            var Whole = new bootPacket();
+            bool WholeValid = false; int Ptr = 0; byte[] Sent1 = Sent;
+            Whole.BuildRxFrame(ref Sent1, ref Ptr, out byte[] WholeFrame, ref WholeValid);
+
+            var Parts = new bootPacket();
+            bool Valid = false; byte[] First = Sent.Take(Split).ToArray(), Second = Sent.Skip(Split).ToArray();
+            Parts.BuildRxFrame(ref First, ref Ptr, out byte[] Frame1, ref Valid);
+            Assert.False(Valid);
+            Parts.BuildRxFrame(ref Second, ref Ptr, out byte[] Frame2, ref Valid);
+
+            Assert.True(WholeValid);
+            Assert.True(Valid);
+            Assert.Equal(Body.Concat(new[] { (byte)Crc, (byte)(Crc >> 8) }), WholeFrame);
+            Assert.Equal(WholeFrame, Frame2);
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace BTD200FirmwareUpdate.Tests
         private static readonly int Green = System.Drawing.Color.FromArgb(0, 0xC0, 0).ToArgb(), Grey = System.Drawing.Color.FromArgb(0x80, 0x80, 0x80).ToArgb();
 
         [Fact]
-        public void ConnectReadsTheSensorsVersion()
+        public void ConnectReadsTheSensorsVersionAndLogsTheLink()
         {
             using (var Sensor = new SensorLink())
             using (var Program = new ProgramWindow())
@@ -26,6 +26,15 @@ namespace BTD200FirmwareUpdate.Tests
                 Assert.Equal(Green, Program.Led.ToArgb());
                 Assert.Contains("BTD connected on Port " + Port, Program.Responses);
                 Assert.Contains("RX:, VERSION INFO", Program.Responses);
+                Program.Close();
+
+                var Logs = Program.NewLogs;
+                string Debug = File.ReadAllText(Logs.Single(f => f.Name.StartsWith("Debug.")).FullName);
+                foreach (string Line in new[] { "Starting Capture", "Serial Tx command : 0034", "Serial Rx response: 0A00", "TX HEX:,FF-FF", "RX HEX:,FF-FF" })
+                    Assert.Contains(Line, Debug);
+                byte[] SensorSent = Sensor.Log.Split('\n').Where(l => l.StartsWith("sensor: TX "))
+                    .SelectMany(l => l.Substring(l.IndexOf(": ", 8) + 2).Trim().Split('-').Select(h => Convert.ToByte(h, 16))).ToArray();
+                Assert.Equal(SensorSent, File.ReadAllBytes(Logs.Single(f => f.Name.EndsWith(".RAW.log")).FullName));
             }
         }
 
