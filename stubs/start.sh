@@ -4,7 +4,7 @@
 # the sensor stand-in stubs/BTD200Sensor to /dev/ttyUSB0 with socat, and runs the program through the
 # launcher stubs/SerialEvents on the current DISPLAY; socat stops when the program exits.
 #   stubs/start.sh [--version a.b.c.d] [--bootloader]    sensor options, passed on
-#   stubs/start.sh test [dotnet test options]            runs the tests in the same sandbox instead
+#   stubs/start.sh test                                  runs every test in the same sandbox instead
 set -eu
 cd "$(dirname "$0")/.."
 if [ -z "${BTD200_SANDBOX:-}" ]; then
@@ -15,7 +15,7 @@ if [ -z "${BTD200_SANDBOX:-}" ]; then
 fi
 export LD_PRELOAD="$PWD/stubs/ptyserial.so" MONO_IOMAP=all
 if [ "${1:-}" = test ]; then
-  shift; exec dotnet test BTD200FirmwareUpdate.slnx --no-build "$@"
+  exec dotnet test BTD200FirmwareUpdate.slnx --no-build
 fi
 socat PTY,link=/dev/ttyUSB0,raw,echo=0 EXEC:"mono $PWD/stubs/BTD200Sensor/bin/Debug/net48/BTD200Sensor.exe $*" &
 sensor=$!
