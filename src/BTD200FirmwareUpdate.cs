@@ -58,7 +58,7 @@ foreach (string portname in PortNamesArray) { if (FirstPort == "") { FirstPort =
 /// </summary>
 private void InitialiseVars() { bInBootloader = false; bTryInBootloader = false; bFirstTryWithProtocol = true; bInAutoConnect = false; bFirstConnect = false; bSampling = false; bExpectResponse = true; bFinishedProg = false; bStartingEEPROMUpdate = false; initState = 0;
 bootState = bootStates.ENTER; stateInit = false; hwCounterVal = 10; counter = 0; buttonLoadProgram.Enabled = false; buttonRefreshPorts1.Enabled = true; bConnectedViaBootloader = false; bNoUpdateRequired = false; nBootloaderTimout = 0; }
-private void buttonPrimaryConnect_Click(object sender, EventArgs e) { if (serialPort1.IsOpen == true) { PortClosing = true; serialPort1.Close(); buttonPrimaryConnect.Text = "Connect"; buttonPrimaryConnect.Enabled = true; buttonRefreshPorts1.Enabled = true; appState = appStates.DISCONNECTED; SerProtocol.TxCmdDisconnect(); PrimaryPortComboBox.Enabled = true; buttonConnectStatus.Image = global::BTD200FirmwareUpdate.Properties.Resources.LEDOff; messageQ.Clear(); if (CurRawLogFile != null) { CurRawLogFile.Close(); CurRawLogFile = null; SerialFrame.BinaryLogFile = CurRawLogFile; } PrintStatusConsole("Connection Closed");
+private void buttonPrimaryConnect_Click(object sender, EventArgs e) { if (serialPort1.IsOpen == true) { lock (PortLock) { PortClosing = true; serialPort1.Close(); } buttonPrimaryConnect.Text = "Connect"; buttonPrimaryConnect.Enabled = true; buttonRefreshPorts1.Enabled = true; appState = appStates.DISCONNECTED; SerProtocol.TxCmdDisconnect(); PrimaryPortComboBox.Enabled = true; buttonConnectStatus.Image = global::BTD200FirmwareUpdate.Properties.Resources.LEDOff; messageQ.Clear(); if (CurRawLogFile != null) { CurRawLogFile.Close(); CurRawLogFile = null; SerialFrame.BinaryLogFile = CurRawLogFile; } PrintStatusConsole("Connection Closed");
 InitialiseVars(); } else { PortClosing = false;
 string sPort = PrimaryPortComboBox.SelectedItem.ToString(); listBoxResponses.Items.Clear(); InitialiseVars(); timerManualConnect.Stop(); timerAutoConnect.Stop();
 // Three steps, one per timerManualConnect tick.
@@ -99,8 +99,8 @@ private void buttonParamUpdate_Click(object sender, EventArgs e) { }
 private void serialPort1_DataReceived(object sender, System.IO.Ports.SerialDataReceivedEventArgs e) { if ((bInBootloader == true) || (bTryInBootloader == true)) { PassthroughSerialPortDataReceived();// bootloader mode..
 return; } SerialFrame.SerialPortDataReceived(); }
 private void PassthroughSerialPortDataReceived() { int length = 0; byte[] dat = null;
-// The read and the error-path close both take PortLock, and PortClosing skips the read, so a port
-// being closed is not read.
+// The read and the closes by the Close button and the error path take PortLock, and PortClosing
+// skips the read, so a port being closed is not read.
 lock (PortLock) { if (!PortClosing) { // Number of bytes in serial port buffer
 length = serialPort1.BytesToRead; if (length > 0) { dat = new byte[length]; // Read the whole Buffer
 // DataReceived runs on a thread-pool thread. BeginInvoke moves the bytes to the UI thread, where
@@ -113,8 +113,9 @@ private void GotData(ref byte[] DispBytes) { if (bInBootloader == true || bTryIn
 #endregion
 #region bootloader comms
 public bool AddBootloaderBytes(ref byte[] DispBytes) { byte[] outbuff; int ptr = 0; byte code; string sTemp = ""; UInt32 tempCRC = 0, tempCRCLen = 0;
-if (btPacket == null) { btPacket = new bootPacket(); } btPacket.BuildRxFrame(ref DispBytes, ref ptr, out outbuff, ref RxFrameValid);
-// The flag is cleared before decoding so the next call starts with no valid frame.
+if (btPacket == null) { btPacket = new bootPacket(); } while (ptr < DispBytes.Length) { btPacket.BuildRxFrame(ref DispBytes, ref ptr, out outbuff, ref RxFrameValid);
+// Every frame in the read is decoded in turn, each call resuming at ptr. The flag is cleared
+// before decoding so the next call starts with no valid frame.
 if (RxFrameValid == true) { RxFrameValid = false;
 if (outbuff != null) { code = outbuff[0]; switch (code) {
 // Version reply: bytes 1-2 are the bootloader version, and bytes 3 and 4 flag main and shadow
@@ -153,7 +154,7 @@ BootTextDisplayAdd(sTemp); labelBootStatus.Text = sTemp; setupMonitor.Restart();
 setupMonitor.Restart(); nBootloaderTimout = 0; } } } break;
 
 // A successful jump hands over to the EEPROM sequence with the boot state reset to ENTER.
-case 0x07: { if (0xFF == outbuff[1]) { sTemp = "Cannot Jump to Application"; BootTextDisplayAdd(sTemp); } else { sTemp = "Jump to Application successful"; if (checkBoxVerbose.Checked == true) { BootTextDisplayAdd(sTemp); } labelBootStatus.Text = sTemp; bInBootloader = false; bootState = bootStates.ENTER; appState = appStates.EEPROM; eeState = eepromStates.ENTER; } } break; } } }
+case 0x07: { if (0xFF == outbuff[1]) { sTemp = "Cannot Jump to Application"; BootTextDisplayAdd(sTemp); } else { sTemp = "Jump to Application successful"; if (checkBoxVerbose.Checked == true) { BootTextDisplayAdd(sTemp); } labelBootStatus.Text = sTemp; bInBootloader = false; bootState = bootStates.ENTER; appState = appStates.EEPROM; eeState = eepromStates.ENTER; } } break; } } } }
 return (true); }
 private void BootTextDisplayAdd(String Txt) { PrintStatusConsole(Txt); }
 private void PrintStatusConsole(string s, bool bClearFirst = false) { if (bClearFirst) { listBoxResponses.Items.Clear(); } listBoxResponses.Items.Add(s);
@@ -224,7 +225,7 @@ InitialiseVars(); } } }
 private void GetStatus() { byte[] bycmd = new byte[6];
 bycmd[0] = byNetworkReturnAddress; bycmd[1] = 0x03; bycmd[2] = 0x00; bycmd[3] = GetLWMessageNumber(); bycmd[4] = 0x00; bycmd[5] = 0x00; bExpectResponse = false; SendCommand(bycmd); }
 private void timerBootloader_Tick(object sender, EventArgs e) { timerBootloader.Stop(); }
-private void BTD200FirmwareUpdate_FormClosing(object sender, FormClosingEventArgs e) { if (serialPort1.IsOpen) { PortClosing = true; serialPort1.Close(); }
+private void BTD200FirmwareUpdate_FormClosing(object sender, FormClosingEventArgs e) { if (serialPort1.IsOpen) { lock (PortLock) { PortClosing = true; serialPort1.Close(); } }
 if (CurRawLogFile != null) { CurRawLogFile.Close(); CurRawLogFile = null; SerialFrame.BinaryLogFile = CurRawLogFile; } }
 /// <summary>
 /// Writes only when verbose output is on.
@@ -401,7 +402,7 @@ private void UpdateVersionInfo(ref byte[] Message) { string Temp = "V";
 
 // Bytes 8 to 11 are major, minor, alpha and beta. Two 12-byte text fields follow, the first with
 // NUL characters dropped.
-if (Message.Length >= 35) { CurrentVersion.major = Message[8]; CurrentVersion.minor = Message[9]; CurrentVersion.alpha = Message[10]; CurrentVersion.beta = Message[11];
+if (Message.Length >= 36) { CurrentVersion.major = Message[8]; CurrentVersion.minor = Message[9]; CurrentVersion.alpha = Message[10]; CurrentVersion.beta = Message[11];
 
 Temp += Message[8].ToString("D2") + "."; Temp += Message[9].ToString("D2") + "."; Temp += Message[10].ToString("D2") + "."; Temp += (Message[11].ToString("D2"));
 lblCurVersion.Text = Temp; Temp += ", "; int ptr = 12; char code = ' ';
@@ -476,11 +477,11 @@ stateInit = false; counter = 5 * hwCounterVal; } } else if (bFinishedProg == fal
 case bootStates.READPROT: setupMonitor.Stop(); if (stateInit == true) { counter--; if (counter == 0) { if (checkBoxVerbose.Checked == true) PrintStatusConsole("Set Read Protection"); stateInit = false; timerBootloader.Stop(); SendBootloaderCommand(0x06); counter = 5 * hwCounterVal; bootState = bootStates.RUNAPP; stateInit = true; } } break;
 
 // The port is closed right after the jump command is written. RECONNECT reopens it after 25 *
-// hwCounterVal ticks, about 2.5 s at the 10 ms timer.
+// hwCounterVal ticks, about 2.5 s at the 10 ms timer, and again as long after each failed open.
 case bootStates.RUNAPP: if (stateInit == true) { counter--; if (counter == 0) { stateInit = false; if (checkBoxVerbose.Checked == true) { PrintStatusConsole("Run App, Exit bootloader"); } else { PrintStatusConsole("Command issued to run application"); } bInBootloader = false; progressBar1.Value = 0; SendBootloaderCommand(0x07); if (Hex != null) { Hex.CloseHexFile(); } bootState = bootStates.RECONNECT; stateInit = true; counter = 25 * hwCounterVal; CloseConnection(false); } } break;
 
 case bootStates.RECONNECT: if (stateInit == true) { counter--; if (counter == 0) { stateInit = false; if (checkBoxVerbose.Checked == true) PrintStatusConsole("Restart Comms");
-bInBootloader = false; progressBar1.Value = 0; ConnectToSensor(sThisPortName, 57600, false);
+bInBootloader = false; progressBar1.Value = 0; if (ConnectToSensor(sThisPortName, 57600, false) == false) { stateInit = true; counter = 25 * hwCounterVal; timer1.Start(); break; }
 // ConnectToSensor has just set appState to CONNECTING. With bStartingEEPROMUpdate set, App_Tasks
 // goes to EEPROM instead of requesting status once the protocol reports connected.
 stateInit = true; counter = 25 * hwCounterVal; bInBootloader = false; bStartingEEPROMUpdate = true; bootState = bootStates.ENTER; // now that the protocol is updated the eeprom update should happen

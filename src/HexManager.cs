@@ -130,7 +130,8 @@ namespace BTD200FirmwareUpdate
         }
 
         /// <summary>
-        /// Returns the decoded byte count of one record, or 0 at end of stream or on a bad prefix.
+        /// Returns the decoded byte count of one record, or 0 at end of stream, on an empty line or on
+        /// a bad prefix.
         /// HexRec is replaced by a new array.
         /// </summary>
         public UInt32 GetNextHexRecord(ref byte[] HexRec, UInt32 BuffLen)
@@ -150,7 +151,7 @@ namespace BTD200FirmwareUpdate
 
                 Ascii = SBuff.ToCharArray();
 
-                if (Ascii[0] != ':')
+                if ((Ascii.Length == 0) || (Ascii[0] != ':'))
                 {
                     //Improper prefix. Invalid record.
                     return 0;
@@ -250,7 +251,7 @@ namespace BTD200FirmwareUpdate
                     // Setting one base clears the other, so at most one is ever nonzero.
                     case 0x02:
                         {
-                            HexData.ExtSegAddress = (UInt32)((HexData.Data[0] << 16) & 0xFF0000 | (HexData.Data[1] << 8) & 0xFF00);
+                            HexData.ExtSegAddress = (UInt32)((HexData.Data[0] << 12) & 0xFF000 | (HexData.Data[1] << 4) & 0xFF0);
                             HexData.ExtLinAddress = 0;
                             break;
                         }
@@ -279,21 +280,21 @@ namespace BTD200FirmwareUpdate
 
 
             // With no record in the window, Min aligns to 0xFFFFFFFC and Max stays 0, so ProgLen
-            // wraps to 4.
+            // wraps to 4, and the start lies past VirtualFlash, so the sum is 0.
             ProgLen = HexData.MaxAddress - HexData.MinAddress;
             StartAddress = HexData.MinAddress;
 
-            // The sum runs over ProgLen bytes from index 0 of VirtualFlash.
-            EndAddress = ProgLen;
-            crc = CalculateVirtualCrcProgMem(EndAddress);
+            // The sum runs over ProgLen bytes of VirtualFlash from the index of StartAddress.
+            EndAddress = StartAddress - 0x08010000 + ProgLen;
+            crc = CalculateVirtualCrcProgMem(StartAddress - 0x08010000, EndAddress);
         }
 
-        private uint CalculateVirtualCrcProgMem(uint len)
+        private uint CalculateVirtualCrcProgMem(uint start, uint end)
         {
             uint CalculatedCrc = 0;
 
             // With at most about 0xD0000 bytes of 0xFF the sum stays far below 2^32.
-            for (uint i = 0; i < len; i++)
+            for (uint i = start; (i < end) && (i < VirtualFlash.Length); i++)
             {
                 CalculatedCrc += VirtualFlash[i];
             }

@@ -27,13 +27,13 @@ namespace BTD200FirmwareUpdate
         public void BuildRxFrame(ref Byte[] DispBytes, ref int Offset, out Byte[] FrameBytes, ref Boolean RxFrameValid)
         {
             UInt32 Crc;
-            int DataLen = DispBytes.Length;
-            int Loop = 0;
+            int DataLen = DispBytes.Length - Offset;
+            int Loop = Offset;
             int Loop1;
 
             FrameBytes = null;
-            // Nothing is read unless RxFrameValid is false on entry. Reading stops right after a
-            // valid frame, leaving the rest of DispBytes unread in this call.
+            // Nothing is read unless RxFrameValid is false on entry. Reading starts at Offset and
+            // stops right after a valid frame; Offset is left there, so the next call reads the rest.
             while ((DataLen) > 0 && (RxFrameValid == false))
             {
                 DataLen--;
@@ -110,6 +110,7 @@ namespace BTD200FirmwareUpdate
                 }
                 Loop++;
             }
+            Offset = Loop;
         }
     }
 }

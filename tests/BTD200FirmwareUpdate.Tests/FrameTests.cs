@@ -80,7 +80,7 @@ namespace BTD200FirmwareUpdate.Tests
         }
 
         [Fact]
-        public void BootloaderReplySplitAfterAnEscapeIsTheSameFrame()
+        public void BootloaderReplySplitAfterAnEscapeOrSharingAReadIsFound()
         {
             // A verify reply whose sum, 0x00000110, puts 0x10 and 0x01 in the body, both escaped.
             byte[] Body = { 0x04, 0x00, 0x10, 0x01, 0x00, 0x00 };
@@ -95,14 +95,27 @@ namespace BTD200FirmwareUpdate.Tests
 
             var Parts = new bootPacket();
             bool Valid = false; byte[] First = Sent.Take(Split).ToArray(), Second = Sent.Skip(Split).ToArray();
+            Ptr = 0;
             Parts.BuildRxFrame(ref First, ref Ptr, out byte[] Frame1, ref Valid);
             Assert.False(Valid);
+            Ptr = 0;
             Parts.BuildRxFrame(ref Second, ref Ptr, out byte[] Frame2, ref Valid);
 
             Assert.True(WholeValid);
             Assert.True(Valid);
             Assert.Equal(Body.Concat(new[] { (byte)Crc, (byte)(Crc >> 8) }), WholeFrame);
             Assert.Equal(WholeFrame, Frame2);
+
+            // Two replies in one read: the second call resumes where the first frame ended.
+            byte[] Two = { 0x01, 0x02, 0x42, 0x20, 0x04, 0x01, 0x03, 0x00, 0x53, 0x55, 0x04 };
+            var Both = new bootPacket();
+            bool BothValid = false; Ptr = 0;
+            Both.BuildRxFrame(ref Two, ref Ptr, out byte[] Erased, ref BothValid);
+            Assert.Equal(5, Ptr);
+            BothValid = false;
+            Both.BuildRxFrame(ref Two, ref Ptr, out byte[] Programmed, ref BothValid);
+            Assert.Equal(new byte[] { 0x02, 0x42, 0x20 }, Erased);
+            Assert.Equal(new byte[] { 0x03, 0x00, 0x53, 0x55 }, Programmed);
         }
     }
 }

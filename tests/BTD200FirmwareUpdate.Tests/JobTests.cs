@@ -39,6 +39,18 @@ namespace BTD200FirmwareUpdate.Tests
         }
 
         [Fact]
+        public void VersionReplyOfThirtyFiveBytesIsNotReadPastItsEnd()
+        {
+            using (var Program = new ProgramWindow())
+            {
+                byte[] Reply = new byte[35];
+                Reply[8] = 2;
+                Program.On(() => { ((BTD200FirmwareUpdate)Program.Main).ProcessCommand(0x0A00, 0, Reply); return 0; });
+                Assert.Empty(Program.On(() => Program.Get<Label>("lblCurVersion").Text));
+            }
+        }
+
+        [Fact]
         public void NoUpdateNeededClosesTheConnection()
         {
             using (var Sensor = new SensorLink("--version 3.0.0.0"))
@@ -116,6 +128,38 @@ namespace BTD200FirmwareUpdate.Tests
         }
 
         [Fact]
+        public void LoadProgramVerifiesAnImageAboveTheBaseEndingInABlankLineAndWaitsForThePort()
+        {
+            string Hex = Path.Combine(ProgramWindow.Folder, "BTD200.hex");
+            File.WriteAllLines(Hex, HexFile(0x08010100, 40).Concat(new[] { "" }));
+            try
+            {
+                using (var Sensor = new SensorLink())
+                using (var Program = new ProgramWindow())
+                {
+                    Program.Connect(Port, Verbose: true);
+                    Program.WaitForResponse("Press Load Program button to start Upload", 20);
+                    Program.Click("buttonLoadProgram");
+                    Program.WaitForResponse("Run App, Exit bootloader", 90);
+                    Assert.Contains("Verification successful, CRC = 0x13A00, CalcCRC= 0x13A00, CRCLen = 0x280", Program.Responses);
+                    // The port is gone when the program first reopens it after the jump, as a USB port may be.
+                    File.Move(Port, Port + ".away");
+                    try { Wait.Until(() => Program.Responses.Any(r => r.StartsWith(Port + ": IO Exception")), 20, "a failed reopen"); }
+                    finally { File.Move(Port + ".away", Port); }
+                    Program.WaitForResponse("Finished Update, Please Close the Program", 60);
+                    Form Finished = ProgramWindow.FindForm(f => f.GetType().Name == "MessageBoxForm");
+                    Finished.Invoke((MethodInvoker)(() => ((Button)Finished.AcceptButton).PerformClick()));
+                    Assert.True(Program.Ended(20));
+                    Assert.Contains("sensor: NVOK: parameters kept: 28=3800", Sensor.Log);
+                }
+            }
+            finally
+            {
+                File.Delete(Hex);
+            }
+        }
+
+        [Fact]
         public void CloseEndsTheConnectionAndConnectWorksAgain()
         {
             using (var Sensor = new SensorLink())
@@ -141,7 +185,7 @@ namespace BTD200FirmwareUpdate.Tests
         {
             Func<byte[], string> Record = Bytes => ":" + BitConverter.ToString(Bytes.Concat(new[] { (byte)-Bytes.Sum(b => b) }).ToArray()).Replace("-", "");
             return new[] { Record(new byte[] { 2, 0, 0, 4, (byte)(Address >> 24), (byte)(Address >> 16) }) }
-                .Concat(Enumerable.Range(0, Count).Select(i => Record(new byte[] { 16, (byte)(i >> 4), (byte)(i << 4), 0 }.Concat(Enumerable.Range(0, 16).Select(j => (byte)(i * 7 + j * 13))).ToArray())))
+                .Concat(Enumerable.Range(0, Count).Select(i => Record(new byte[] { 16, (byte)((Address + i * 16) >> 8), (byte)(Address + i * 16), 0 }.Concat(Enumerable.Range(0, 16).Select(j => (byte)(i * 7 + j * 13))).ToArray())))
                 .Concat(new[] { Record(new byte[] { 0, 0, 0, 1 }) }).ToArray();
         }
     }

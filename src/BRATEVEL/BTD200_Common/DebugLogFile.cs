@@ -45,24 +45,30 @@ namespace BRATEVEL.BTD200_Common
             // only reach the console.
             WriteMessage("Stopping Capture");
 
-            if (TW != null)
+            lock (this)
             {
-                TW.Close();
-                TW = null;
+                if (TW != null)
+                {
+                    TW.Close();
+                    TW = null;
+                }
             }
         }
 
         public void Write(long PacketStart, string Message)
         {
-            if (TW != null)
+            lock (this)
             {
-                TW.WriteLine(DateTime.UtcNow.ToString("u", CultureInfo.InvariantCulture) + ", Packet Start hex, " + PacketStart.ToString("x", CultureInfo.InvariantCulture) + ", " + Message);
-                // Each record is flushed so the file stays complete up to the last entry if the
-                // process stops unexpectedly.
-                TW.Flush();
+                if (TW != null)
+                {
+                    TW.WriteLine(DateTime.UtcNow.ToString("u", CultureInfo.InvariantCulture) + ", Packet Start hex, " + PacketStart.ToString("x", CultureInfo.InvariantCulture) + ", " + Message);
+                    // Each record is flushed so the file stays complete up to the last entry if the
+                    // process stops unexpectedly.
+                    TW.Flush();
+                }
+                else if (Environment.UserInteractive == true)
+                    Console.WriteLine("Logfile handle null!");
             }
-            else if (Environment.UserInteractive == true)
-                Console.WriteLine("Logfile handle null!");
         }
 
         public void WriteMessage(string Message)
