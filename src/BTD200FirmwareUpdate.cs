@@ -70,12 +70,12 @@ ConnectToSensor(sPort, BaudRate, false); timerManualConnect.Start(); } else { Au
 /// finished message closes the form.
 /// </summary>
 private void CloseConnection(bool bFinished) { if (serialPort1.IsOpen) { serialPort1.Close(); if (bootState != bootStates.RECONNECT) { appState = appStates.DISCONNECTED; } SerProtocol.TxCmdDisconnect(); bFirstConnect = false; messageQ.Clear(); if (CurRawLogFile != null) { CurRawLogFile.Close(); CurRawLogFile = null; SerialFrame.BinaryLogFile = CurRawLogFile; } } if (bFinished) { buttonPrimaryConnect.Text = "Connect"; buttonPrimaryConnect.Enabled = true; buttonRefreshPorts1.Enabled = true; PrimaryPortComboBox.Enabled = true; buttonConnectStatus.Image = global::BTD200FirmwareUpdate.Properties.Resources.LEDOff; if (MessageBox.Show(this, "Update Finished", "BTD-200 Firmware Update") == DialogResult.OK) { this.Close(); } } }
-private void AutoConnectToSensor() { if (System.Linq.Enumerable.Count(PortNamesArray) == 0) { PrintStatusConsole("No Ports Available, Check connections"); } else {
+private void AutoConnectToSensor() { if (PortNamesArray.Length == 0) { PrintStatusConsole("No Ports Available, Check connections"); } else {
 // Search on all available Comm Ports for the sensor protocol.
 PrintStatusConsole("Searching for BTD-200, Please wait", true);
 // Each of the three passes advances the bar once per port, plus once at the end of each of the
 // first two passes: 4 ports give a maximum of 14.
-progressBar1.Maximum = 3 * System.Linq.Enumerable.Count(PortNamesArray) + 2; progressBar1.Minimum = 0; progressBar1.Value = 0; progressBar1.Step = 1;
+progressBar1.Maximum = 3 * PortNamesArray.Length + 2; progressBar1.Minimum = 0; progressBar1.Value = 0; progressBar1.Step = 1;
 nThisPort = -1; bInAutoConnect = true; bFirstTryWithProtocol = true; bTryInBootloader = false; buttonPrimaryConnect.Enabled = false; buttonRefreshPorts1.Enabled = false;
 // The first port is tried one timer interval, 6 s, after starting.
 if (serialPort1.IsOpen) { serialPort1.Close(); appState = appStates.DISCONNECTED; } timerAutoConnect.Start(); } }
@@ -205,7 +205,7 @@ default: break; } }
 /// one uses the protocol, pass two opens without it, and pass three repeats pass two while also
 /// sending the bootloader version request.
 /// </summary>
-private void timerAutoConnect_Tick(object sender, EventArgs e) { timerAutoConnect.Stop(); if (serialPort1.IsOpen) { PortClosing = true; serialPort1.Close(); appState = appStates.DISCONNECTED; } if (bFirstTryWithProtocol) { if ((nThisPort + 1) < System.Linq.Enumerable.Count(PortNamesArray))
+private void timerAutoConnect_Tick(object sender, EventArgs e) { timerAutoConnect.Stop(); if (serialPort1.IsOpen) { PortClosing = true; serialPort1.Close(); appState = appStates.DISCONNECTED; } if (bFirstTryWithProtocol) { if ((nThisPort + 1) < PortNamesArray.Length)
 { nThisPort++; progressBar1.Value += 1; string p = PortNamesArray[nThisPort];
 if (checkBoxVerbose.Checked) PrintStatusConsole("Try Port " + p);
 // PortClosing is cleared so the passthrough reader accepts data again.
@@ -213,7 +213,7 @@ if ((ConnectToSensor(p, BaudRate, false)) && (serialPort1.IsOpen)) { PortClosing
 if (bTryInBootloader) { SendBootloaderCommand(0x01); } }
 timerAutoConnect.Start(); } else { if (checkBoxVerbose.Checked) { PrintStatusConsole("Searching for BTD-200, Please wait"); } bFirstTryWithProtocol = false;
 progressBar1.Value += 1; nThisPort = -1; timerAutoConnect.Start(); } return; }
-if ((nThisPort + 1) < System.Linq.Enumerable.Count(PortNamesArray)) { nThisPort++; progressBar1.Value += 1; string p = PortNamesArray[nThisPort];
+if ((nThisPort + 1) < PortNamesArray.Length) { nThisPort++; progressBar1.Value += 1; string p = PortNamesArray[nThisPort];
 if (checkBoxVerbose.Checked) PrintStatusConsole("Try Port " + p);
 if ((ConnectToSensor(p, BaudRate, true)) && (serialPort1.IsOpen)) { PortClosing = false;
 if (bTryInBootloader) { SendBootloaderCommand(0x01); } }
