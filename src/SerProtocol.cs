@@ -61,12 +61,12 @@ namespace BTD200FirmwareUpdate
         /// <summary>
         /// The rx command possibly active
         /// </summary>
-        static readonly bool[] rxCmdsPossiblyActive = new bool[64];
+        static readonly bool[] rxCmdsPossiblyActive = new bool[rxCmdsTotalSeqNos];
 
         /// <summary>
         /// The rx commandsl last replies
         /// </summary>
-        static readonly SerialResponse[] rxCmdslastReplies = new SerialResponse[64];
+        static readonly SerialResponse[] rxCmdslastReplies = new SerialResponse[rxCmdsTotalSeqNos];
 
         /// <summary>
         /// The rx command connected
@@ -76,12 +76,12 @@ namespace BTD200FirmwareUpdate
         /// <summary>
         /// The transmit commands active
         /// </summary>
-        static readonly bool[] txCmdsActive = new bool[64];
+        static readonly bool[] txCmdsActive = new bool[txCmdsTotalSeqNos];
 
         /// <summary>
         /// The transmit commands sent
         /// </summary>
-        static readonly SerialCommand[] txCmdsSent = new SerialCommand[64];
+        static readonly SerialCommand[] txCmdsSent = new SerialCommand[txCmdsTotalSeqNos];
 
         /// <summary>
         /// The transmit commands next message sequence no
