@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace BTD200FirmwareUpdate
@@ -138,7 +137,6 @@ namespace BTD200FirmwareUpdate
         {
             int HexCount = 0;
             string SBuff = "";
-            byte[] TempHex;
             string ProcessedHexRec = "";   //Remove prefix from string
             if (SR == null)
             {
@@ -160,9 +158,7 @@ namespace BTD200FirmwareUpdate
                 // Dropping ':' leaves pairs of hex digits, each one byte, as in "0A" for 10.
                 ProcessedHexRec = SBuff.Remove(0, 1);    //Remove first char from modified string.
 
-                HexCount = AsciiToHexArray(ProcessedHexRec, out TempHex);
-
-                HexRec = TempHex.ToArray();
+                HexCount = AsciiToHexArray(ProcessedHexRec, out HexRec);
                 HexCurrLineNo++;
             }
 
@@ -192,7 +188,7 @@ namespace BTD200FirmwareUpdate
 
             // Every byte starts as 0xFF, so gaps and alignment padding add 0xFF each to the
             // checksum.
-            for (int i = 0; i < 1024 * 1024 * 5; i++)
+            for (int i = 0; i < VirtualFlash.Length; i++)
                 VirtualFlash[i] = 0xFF;
 
             ResetHexFilePointer();
@@ -231,11 +227,11 @@ namespace BTD200FirmwareUpdate
                                 // MaxAddress is exclusive, one past the last byte written.
                                 if (HexData.MaxAddress < HexAddress + HexData.RecDataLen)
                                 {
-                                    HexData.MaxAddress = (UInt32)(HexAddress + HexData.RecDataLen);
+                                    HexData.MaxAddress = HexAddress + HexData.RecDataLen;
                                 }
                                 if (HexData.MinAddress > HexAddress)
                                 {
-                                    HexData.MinAddress = (UInt32)HexAddress;
+                                    HexData.MinAddress = HexAddress;
                                 }
 
                                 VirtualFlashIndex = (int)(HexAddress - 0x08010000);
